@@ -57,6 +57,7 @@ namespace MsGraphAuthenticator
                         null,
                         DataProtectionScope.CurrentUser
                     );
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllBytes(path, encryptedData);
                 }
             }
