@@ -160,26 +160,29 @@ namespace MsGraphAuthenticator
         {
             // get the current user culture set for the application
             string registryPath = $@"SOFTWARE\Welvitor\Pro\{WelvitorVersion.MAJOR}\settings";
-            RegistryKey commonKey = Registry.CurrentUser.OpenSubKey(registryPath);
-
-            if (commonKey != null)
+            using (RegistryKey commonKey = Registry.CurrentUser.OpenSubKey(registryPath))
             {
-                // the localized language is defined based on the application language set
-                // either into the registry or into the application config
-                string currentCulture = (string)commonKey.GetValue("application_language");
-                if (String.IsNullOrEmpty(currentCulture) || String.Equals(currentCulture, "select"))
+                if (commonKey != null)
                 {
-                    var commonLocalMachineKey = Registry.LocalMachine.OpenSubKey(registryPath);
-                    currentCulture = (string)commonLocalMachineKey?.GetValue("application_language");
-                    if (String.Equals(currentCulture, "select"))
+                    // the localized language is defined based on the application language set
+                    // either into the registry or into the application config
+                    string currentCulture = (string)commonKey.GetValue("application_language");
+                    if (String.IsNullOrEmpty(currentCulture) || String.Equals(currentCulture, "select"))
                     {
-                        currentCulture = "en-US";
+                        using (var commonLocalMachineKey = Registry.LocalMachine.OpenSubKey(registryPath))
+                        {
+                            currentCulture = (string)commonLocalMachineKey?.GetValue("application_language");
+                        }
+                        if (String.Equals(currentCulture, "select"))
+                        {
+                            currentCulture = "en-US";
+                        }
                     }
-                }
 
-                if (!String.IsNullOrEmpty(currentCulture) && currentCulture.Length == 5)
-                {
-                    CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(currentCulture);
+                    if (!String.IsNullOrEmpty(currentCulture) && currentCulture.Length == 5)
+                    {
+                        CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(currentCulture);
+                    }
                 }
             }
         }
