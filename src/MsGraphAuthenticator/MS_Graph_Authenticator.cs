@@ -213,8 +213,7 @@ namespace MsGraphAuthenticator
                         var resultJson = new JObject();
                         resultJson["user"] = ResultData.Username;
                         resultJson["token"] = ResultData.Token;
-                        string strResultJson = resultJson.ToString(Formatting.None);
-                        Console.WriteLine(strResultJson);
+                        Console.WriteLine(resultJson.ToString(Formatting.None));
 
                         e.ApplicationExitCode = ResultData.ResultCode;
                     }

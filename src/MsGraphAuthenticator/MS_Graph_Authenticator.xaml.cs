@@ -88,8 +88,7 @@ namespace MsGraphAuthenticator
                 // At exit request, we have a case insensitive comparison, so this cannot cause any problem.
                 if (!canChangeMail && !result.Account.Username.ToLower().Equals(identity))
                 {
-                    string toFormat = MSGraphAuthenticator.ConfimWithRequestedUser;
-                    string message = String.Format(toFormat, identity, result.Account.Username);
+                    string message = String.Format(MSGraphAuthenticator.ConfimWithRequestedUser, identity, result.Account.Username);
                     string title = MSGraphAuthenticator.AlertDialogTitle;
                     MessageBox.Show(
                         message,
@@ -111,8 +110,7 @@ namespace MsGraphAuthenticator
 
         private async void DeleteAccount(string identity)
         {
-            var result = await DeleteAccountFromStorage(identity);
-            App.ResultData = result;
+            App.ResultData = await DeleteAccountFromStorage(identity);
             Close();
         }
 

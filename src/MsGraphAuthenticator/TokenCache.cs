@@ -27,8 +27,7 @@ namespace MsGraphAuthenticator
             lock (FileLock)
             {
                 var path = GetCachePath();
-                bool fileExists = File.Exists(path);
-                if (fileExists)
+                if (File.Exists(path))
                 {
                     var encryptedData = File.ReadAllBytes(path);
                     var tokenCache = ProtectedData.Unprotect(
