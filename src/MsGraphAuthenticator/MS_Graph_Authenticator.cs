@@ -103,7 +103,7 @@ namespace MsGraphAuthenticator
               (RemoveOptions options) => RunRemoveRequest(options),
               _ => -1);
 
-            if (error != 0)
+            if (error != WelvitorMsGraph.SuccessCode)
             {
                 Environment.Exit(error);
             }
@@ -122,7 +122,7 @@ namespace MsGraphAuthenticator
             SetupCache(Client);
 
             MainWindow = new MainWindow(Request.AcquireToken, options.Identity, options.Scope, !options.DontChangeIdentity);
-            return 0;
+            return WelvitorMsGraph.SuccessCode;
         }
 
         private int RunSharepointRequest(SharepointOptions options)
@@ -138,7 +138,7 @@ namespace MsGraphAuthenticator
             SetupCache(Client);
 
             MainWindow = new MainWindow(RequestToExecute, options.Identity, options.Scope, !options.DontChangeIdentity);
-            return 0;
+            return WelvitorMsGraph.SuccessCode;
         }
 
         private int RunRemoveRequest(RemoveOptions options)
@@ -153,7 +153,7 @@ namespace MsGraphAuthenticator
             SetupCache(Client);
 
             MainWindow = new MainWindow(Request.DeleteAccount, options.Identity, Enumerable.Empty<string>(), false);
-            return 0;
+            return WelvitorMsGraph.SuccessCode;
         }
 
         private void GetLanguageFromRegistry()
